@@ -705,7 +705,10 @@ namespace ZenlaNor
             //Convert back to image
             System.Drawing.Image convertToImg = Base64ToImage(ResizeToMax100Kbytes((byte[])record[1]));
 
-            convertToImg.Save(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\\\Images\\" + record[0] + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+            using (FileStream imageFile = File.Create(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\\\Images\\" + record[0] + ".jpg"))
+            {
+                convertToImg.Save(imageFile, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
         }
 
         /// <summary>
@@ -835,7 +838,7 @@ namespace ZenlaNor
 
                     using (SqlCommand cmd = new SqlCommand(strQuery, connection))
                     {
-                        for (var i = 0; i < csvList[csvheader[0]].Count(); i++)
+                        for (var i = 0; i < csvList[csvheader[0]].Count() && !hasError; i++)
                         {
                             if (!hasError)
                             {
@@ -883,8 +886,7 @@ namespace ZenlaNor
                                 hasError = true;
                                 Log(e.ToString());
                                 errorMessage = e.ToString();
-                                // The connection is closed on the first failure, so later rows in
-                                // this file do not insert.
+                                // The first failure ends the file, so later rows in it do not run.
                                 CloseSQLConnection(connection);
                             }
                         }
@@ -973,7 +975,7 @@ namespace ZenlaNor
         }
 
         /// <summary>
-        /// Posts each file in Exports whose full path contains docType as an SAP document. docType
+        /// Posts each file in Exports whose name contains docType as an SAP document. docType
         /// must be "order", "quote" or "credit". Any other value leaves oInvoice null, so the files
         /// are skipped and left in place.
         /// </summary>
@@ -989,9 +991,8 @@ namespace ZenlaNor
 
             foreach (string fileName in fileEntries)
             {
-                // This is a case-sensitive substring test on the full path, so a folder name
-                // containing docType would match every file.
-                if (fileName.Contains(docType))
+                // This is a case-sensitive substring test on the file's name.
+                if (fileName.Substring(fileName.LastIndexOf("\\") + 1).Contains(docType))
                 {
                     fileList.Add(fileName);
                 }
@@ -1294,7 +1295,7 @@ namespace ZenlaNor
                                         oInvoice_Line.WarehouseCode = csvList["Warehouse code"][i];
 
                                     // These columns are document-wide, so every line takes the
-                                    // first row's value.
+                                    // first row's value. Line currency is taken from each row.
                                     if (csvList.ContainsKey("Address code"))
                                         oInvoice_Line.ShipToCode = csvList["Address code"][0];
 
@@ -1314,7 +1315,7 @@ namespace ZenlaNor
                                         oInvoice_Line.CostingCode5 = csvList["Costing code 5"][0];
 
                                     if (csvList.ContainsKey("Line currency"))
-                                        oInvoice_Line.Currency = csvList["Line currency"][0];
+                                        oInvoice_Line.Currency = csvList["Line currency"][i];
 
                                     // The base document link is set only when the cell is not
                                     // empty.
@@ -1335,8 +1336,8 @@ namespace ZenlaNor
                                 Log("Error occorred while assigning line item values:" + e.ToString());
                                 resultMessage += "Error occorred while assigning line item values:" + e.ToString();
                                 hasError = true;
-                                // The first bad line stops line processing. The document is still
-                                // sent to Add below, with the error already recorded.
+                                // The first bad line stops line processing. The document is not
+                                // added, and fails with the error recorded.
                                 break; //We've got line item  madness
                             }
                         }
@@ -1361,12 +1362,17 @@ namespace ZenlaNor
                         Log("XML of document to post:\n\n" + oInvoice.GetAsXML());
 
                         // Add returns 0 on success. Any other value is an error, and its text
-                        // comes from the company's last error.
-                        int res = oInvoice.Add();
+                        // comes from the company's last error. A document with an error
+                        // already recorded is not added.
+                        int res = hasError ? -1 : oInvoice.Add();
 
                         Log("Response code: " + res);
 
-                        if (res != 0)
+                        if (hasError)
+                        {
+                            Log(resultMessage);
+                        }
+                        else if (res != 0)
                         {
                             resultMessage = resultMessage + myConnection.GetLastErrorDescription();
 
