@@ -12,15 +12,15 @@ namespace SAPbobsCOM
 
     public enum BoDataServerTypes
     {
-        dst_MSSQL = 1,
-        dst_MSSQL2005 = 4,
-        dst_MSSQL2008 = 6,
-        dst_MSSQL2012 = 7,
-        dst_MSSQL2014 = 8,
-        dst_HANADB = 9,
-        dst_MSSQL2016 = 10,
-        dst_MSSQL2017 = 11,
-        dst_MSSQL2019 = 15
+        dst_MSSQL,
+        dst_MSSQL2005,
+        dst_MSSQL2008,
+        dst_MSSQL2012,
+        dst_MSSQL2014,
+        dst_MSSQL2016,
+        dst_MSSQL2017,
+        dst_MSSQL2019,
+        dst_HANADB
     }
 
     public enum BoYesNoEnum

@@ -288,7 +288,6 @@ class TdsSession
             Error(w, 50000, 16, e.Message);
             failed = true;
         }
-        var status = failed ? 0x02 : affected >= 0 ? 0x10 : 0;
         if (rpc)
         {
             if (affected >= 0)
@@ -301,7 +300,7 @@ class TdsSession
         }
         else
         {
-            Done(w, 0xFD, status, Math.Max(affected, 0));
+            Done(w, 0xFD, failed ? 0x02 : affected >= 0 ? 0x10 : 0, Math.Max(affected, 0));
         }
     }
 

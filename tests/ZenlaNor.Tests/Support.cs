@@ -22,6 +22,16 @@ namespace ZenlaNor.Tests
         public const string Dsn = "ZenlaNorTest";
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "zenlanor-tests-" + Guid.NewGuid().ToString("N"));
         static string sqlServerAddress;
+        static Process sqlServer;
+
+        static Support()
+        {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                sqlServer?.Kill();
+                Directory.Delete(Root, true);
+            };
+        }
 
         /// <summary>
         /// Writes the queries file and the settings, the given ones over the defaults, and creates
@@ -124,8 +134,7 @@ namespace ZenlaNor.Tests
             listener.Stop();
             Directory.CreateDirectory(Path.Combine(Root, "sql"));
             var server = Path.Combine(RepositoryFolder(), "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll");
-            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" {port} \"{Path.Combine(Root, "sql")}\" sa secret") { UseShellExecute = false });
-            AppDomain.CurrentDomain.DomainUnload += (sender, e) => process.Kill();
+            sqlServer = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" {port} \"{Path.Combine(Root, "sql")}\" sa secret") { UseShellExecute = false });
             for (var tries = 0; ; tries++)
             {
                 try
