@@ -323,11 +323,7 @@ class TdsSession
         for (var i = 0; i < reader.FieldCount; i++)
         {
             var values = rows.Select(row => row[i]).Where(value => value != DBNull.Value).ToList();
-            types[i] = values.All(value => value is long) ? typeof(long) : values.All(value => value is long || value is double) ? typeof(double) : values.All(value => value is byte[]) ? typeof(byte[]) : typeof(string);
-            if (values.Count == 0)
-            {
-                types[i] = typeof(string);
-            }
+            types[i] = values.Count == 0 ? typeof(string) : values.All(value => value is long) ? typeof(long) : values.All(value => value is long || value is double) ? typeof(double) : values.All(value => value is byte[]) ? typeof(byte[]) : typeof(string);
             w.Write(0);
             w.Write((ushort)1);
             if (types[i] == typeof(long) || types[i] == typeof(double))
