@@ -270,6 +270,7 @@ namespace ZenlaNor
                     scaleMemoryStream.SetLength(0);
                     // Saving in the source's RawFormat keeps the output in the input's encoding.
                     scaledBitmap.Save(scaleMemoryStream, image.RawFormat);
+                    scaledBitmap.Dispose();
 
                     //Update our new length for our while control
                     newImageLength = scaleMemoryStream.Length;
@@ -287,6 +288,7 @@ namespace ZenlaNor
                 }
 
                 //Free up resources
+                image.Dispose();
                 scaleMemoryStream.Dispose();
                 scaleMemoryStream.Close();
 
@@ -313,6 +315,7 @@ namespace ZenlaNor
 
             // Convert byte[] to Image
             ms.Write(imageBytes, 0, imageBytes.Length);
+            ms.Position = 0;
             System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
             return image;
 
@@ -477,8 +480,9 @@ namespace ZenlaNor
                         }
                         else
                         {
-                            // An SAP company is disconnected at the end of each iteration, so a
-                            // new one is opened for every query.
+                            // The previous SAP company is disconnected, and a new one is opened
+                            // for every query.
+                            myConnection.Disconnect();
                             myConnection = OpenConnection();
                         }
 
@@ -639,8 +643,8 @@ namespace ZenlaNor
                     }
                     recCount++;
                     csvWriter.NextRecord();
-                    // A failing Read is retried once. A second failure ends the file at the rows
-                    // written so far.
+                    // A failing Read is retried once. A second failure is thrown, so the file is
+                    // reported as failed.
                     try
                     {
                         fetch = myReader.Read();
@@ -653,7 +657,7 @@ namespace ZenlaNor
                         }
                         catch (Exception f)
                         {
-                            fetch = false;
+                            throw;
                         }
                     }
                 }
@@ -703,8 +707,15 @@ namespace ZenlaNor
             Log(string.Format("{0}, {1}", record[0], record[1]));
 
             //Convert back to image
-            System.Drawing.Image convertToImg = Base64ToImage(ResizeToMax100Kbytes((byte[])record[1]));
+            byte[] resizedImage = ResizeToMax100Kbytes((byte[])record[1]);
 
+            // An image that fails to resize is not saved, and the next row goes on.
+            if (resizedImage == null)
+            {
+                return;
+            }
+
+            using (System.Drawing.Image convertToImg = Base64ToImage(resizedImage))
             using (FileStream imageFile = File.Create(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\\\Images\\" + record[0] + ".jpg"))
             {
                 convertToImg.Save(imageFile, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -1413,6 +1424,7 @@ namespace ZenlaNor
                                     }
 
                                     string newDocNum = rs.Fields.Item(0).Value.ToString();
+                                    tempConnection.Disconnect();
 
                                     Log("New DocNum: " + newDocNum);
 

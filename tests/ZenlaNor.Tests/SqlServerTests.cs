@@ -25,7 +25,7 @@ namespace ZenlaNor.Tests
             var png = new MemoryStream();
             bitmap.Save(png, ImageFormat.Png);
             Assert.True(png.Length > 100000);
-            Support.Sqlite(Support.SqlFile(database), "INSERT INTO ItemImages VALUES ('big', X'" + BitConverter.ToString(png.ToArray()).Replace("-", "") + "');");
+            Support.Sqlite(Support.SqlFile(database), "INSERT INTO ItemImages VALUES ('bad', X'0102'), ('big', X'" + BitConverter.ToString(png.ToArray()).Replace("-", "") + "');");
             var queries = "SELECT ItemCode, ItemName FROM OITM;items;\nSELECT Name, Image FROM ItemImages;images:DoNotWriteFile:ProcessImages;\n";
             var data = Support.Configure(queries, Support.SqlSettings(database, "ConnectionType", "SQL", "AuthenticationType", "sql"));
 
@@ -37,6 +37,7 @@ namespace ZenlaNor.Tests
             Assert.InRange(image.Length, 1, 100000);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, image.Take(2));
             Assert.True(File.Exists(Path.Combine(data, "Imports", "Images", "A100.jpg")));
+            Assert.False(File.Exists(Path.Combine(data, "Imports", "Images", "bad.jpg")));
         }
 
         [Fact]
