@@ -651,14 +651,7 @@ namespace ZenlaNor
                     }
                     catch (Exception e)
                     {
-                        try
-                        {
-                            fetch = myReader.Read();
-                        }
-                        catch (Exception f)
-                        {
-                            throw;
-                        }
+                        fetch = myReader.Read();
                     }
                 }
             }
