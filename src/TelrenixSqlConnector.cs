@@ -309,7 +309,7 @@ namespace ZenlaNor
         /// Image.FromStream needs its stream to stay readable while the image is in use, so the
         /// stream is left undisposed and is owned by the returned image.
         /// </summary>
-        private static System.Drawing.Image Base64ToImage(byte[] imageBytes)
+        private static System.Drawing.Image BytesToImage(byte[] imageBytes)
         {
             MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
 
@@ -397,10 +397,10 @@ namespace ZenlaNor
                 if (i % 2 == 0)
                 {
                     //Remove anything after a : - ProcessImages - DoNotWriteFile
-                    var predicate = sqlCommands[i + 1].Split(':');
+                    var outputSpec = sqlCommands[i + 1].Split(':');
 
                     Label label = new Label();
-                    label.Text = predicate[0].ToString().Trim().Replace(".csv","");
+                    label.Text = outputSpec[0].ToString().Trim().Replace(".csv","");
                     label.Size = new Size(frm.mainPanel.Size.Width - label.Size.Height - scrollWidth, label.Size.Height - 6);
                     label.BorderStyle = BorderStyle.FixedSingle;
                     label.SetBounds(0, 0, frm.mainPanel.Size.Width - label.Size.Height - scrollWidth, label.Size.Height);
@@ -433,24 +433,24 @@ namespace ZenlaNor
                 {
                     //Extract the name of the file we're creating
                     string outputFilePath = "";
-                    string[] headerPrefix = sqlCommands[i + 1].Split(':');
+                    string[] outputSpec = sqlCommands[i + 1].Split(':');
                     // Names containing sale, invoice, quote or credit get a yyyyMMddHHmm suffix,
                     // such as "sales_202401311530.csv", so each run keeps its own file. All other
                     // names are overwritten on every run.
-                    if (headerPrefix[0].ToString().Trim().ToLower().Contains("sale") || headerPrefix[0].ToString().Trim().ToLower().Contains("invoice") || headerPrefix[0].ToString().Trim().ToLower().Contains("quote") || headerPrefix[0].ToString().Trim().ToLower().Contains("credit"))
+                    if (outputSpec[0].ToString().Trim().ToLower().Contains("sale") || outputSpec[0].ToString().Trim().ToLower().Contains("invoice") || outputSpec[0].ToString().Trim().ToLower().Contains("quote") || outputSpec[0].ToString().Trim().ToLower().Contains("credit"))
                     {
-                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + headerPrefix[0].ToString().Trim().Replace(".csv","") + "_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".csv";
+                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + outputSpec[0].ToString().Trim().Replace(".csv","") + "_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".csv";
                     }
                     else
                     {
-                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + headerPrefix[0].ToString().Trim().Replace(".csv", "") + ".csv";
+                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + outputSpec[0].ToString().Trim().Replace(".csv", "") + ".csv";
                     }
                     try
                     {
 
                         //Special commands like DoNotWrite
-                        var doNotWriteFileInt = Array.IndexOf(headerPrefix, "DoNotWriteFile");
-                        var processImages = Array.IndexOf(headerPrefix, "ProcessImages");
+                        var doNotWriteFileInt = Array.IndexOf(outputSpec, "DoNotWriteFile");
+                        var processImages = Array.IndexOf(outputSpec, "ProcessImages");
 
                         //SQL and ODBC
                         if (System.Configuration.ConfigurationManager.AppSettings.Get("ConnectionType").Equals("SQL") || System.Configuration.ConfigurationManager.AppSettings.Get("ConnectionType").Equals("ODBC") || System.Configuration.ConfigurationManager.AppSettings.Get("ConnectionType").Equals("ORACLE"))
@@ -663,7 +663,7 @@ namespace ZenlaNor
         /// </summary>
         private static void WriteSAPResultsToCSV(dynamic rs, string outputFile)
         {
-            int recordCount = rs.Fields.Count;
+            int fieldCount = rs.Fields.Count;
 
             // Create the output file.
             using (StreamWriter outputWriter = File.CreateText(outputFile))
@@ -671,7 +671,7 @@ namespace ZenlaNor
             using (CsvWriter csvWriter = new CsvWriter(outputWriter, CultureInfo.InvariantCulture, false))
             {
                 // Write Header
-                for (int i = 0; i < recordCount; i++)
+                for (int i = 0; i < fieldCount; i++)
                 {
                     csvWriter.WriteField(rs.Fields.Item(i).Name.ToString());
                 }
@@ -680,7 +680,7 @@ namespace ZenlaNor
 
                 while (!rs.EoF)
                 {
-                    for (int i = 0; i < recordCount; i++)
+                    for (int i = 0; i < fieldCount; i++)
                     {
                         csvWriter.WriteField(rs.Fields.Item(i).Value.ToString());
                     }
@@ -708,7 +708,7 @@ namespace ZenlaNor
                 return;
             }
 
-            using (System.Drawing.Image convertToImg = Base64ToImage(resizedImage))
+            using (System.Drawing.Image convertToImg = BytesToImage(resizedImage))
             using (FileStream imageFile = File.Create(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\\\Images\\" + record[0] + ".jpg"))
             {
                 convertToImg.Save(imageFile, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -897,7 +897,7 @@ namespace ZenlaNor
                     }
                 }
 
-                string file = Path.Combine(ConfigurationManager.AppSettings.Get("DataFolder"), "Exports");
+                string exportsFolder = Path.Combine(ConfigurationManager.AppSettings.Get("DataFolder"), "Exports");
 
                 if (!hasError)
                 {
@@ -912,7 +912,7 @@ namespace ZenlaNor
 
                     // The result file is the data file's name plus "Success.txt", for example
                     // "items.csvSuccess.txt", next to the moved data file.
-                    string fileLocation = file + "/SuccessfulSqlImports/" + fileNameOnly;
+                    string fileLocation = exportsFolder + "/SuccessfulSqlImports/" + fileNameOnly;
 
                     StreamWriter successWriter = new StreamWriter(fileLocation + "Success.txt");
                     successWriter.WriteLine("Telrenix data successfully written to: " + tableToInsertInto);
@@ -938,12 +938,12 @@ namespace ZenlaNor
                     int lastSlashPosition = fileName.LastIndexOf("\\") + 1;
                     string fileNameOnly = fileName.Substring(lastSlashPosition);
 
-                    string fileLocation = file + "/FailedSqlImports/" + fileNameOnly;
-                    StreamWriter successWriter = new StreamWriter(fileLocation + "Error.txt");
-                    successWriter.WriteLine("Telrenix data failed to import to SQL table: " + tableToInsertInto);
-                    successWriter.WriteLine(errorMessage);
-                    successWriter.WriteLine(importInformationString);
-                    successWriter.Close();
+                    string fileLocation = exportsFolder + "/FailedSqlImports/" + fileNameOnly;
+                    StreamWriter errorWriter = new StreamWriter(fileLocation + "Error.txt");
+                    errorWriter.WriteLine("Telrenix data failed to import to SQL table: " + tableToInsertInto);
+                    errorWriter.WriteLine(errorMessage);
+                    errorWriter.WriteLine(importInformationString);
+                    errorWriter.Close();
 
                     //Delete the file
                     if (File.Exists(fileLocation))
@@ -980,7 +980,7 @@ namespace ZenlaNor
 
         /// <summary>
         /// Posts each file in Exports whose name contains docType as an SAP document. docType
-        /// must be "order", "quote" or "credit". Any other value leaves oInvoice null, so the files
+        /// must be "order", "quote" or "credit". Any other value leaves oDocument null, so the files
         /// are skipped and left in place.
         /// </summary>
         public void ImportSAPDocuments(string docType, bool removeOutOfStockItems = false)
@@ -1018,25 +1018,25 @@ namespace ZenlaNor
 
                 foreach (string fileName in files)
                 {
-                    Documents oInvoice = null;
+                    Documents oDocument = null;
 
                     try
                     {
                         if (docType.Equals("order"))
-                            oInvoice = myConnection.GetBusinessObject(BoObjectTypes.oOrders);
+                            oDocument = myConnection.GetBusinessObject(BoObjectTypes.oOrders);
                         else if (docType.Equals("quote"))
-                            oInvoice = myConnection.GetBusinessObject(BoObjectTypes.oQuotations);
+                            oDocument = myConnection.GetBusinessObject(BoObjectTypes.oQuotations);
                         else if (docType.Equals("credit"))
-                            oInvoice = myConnection.GetBusinessObject(BoObjectTypes.oCreditNotes);
+                            oDocument = myConnection.GetBusinessObject(BoObjectTypes.oCreditNotes);
                     }
                     catch (System.Runtime.InteropServices.COMException cex)
                     {
                         Log("COM Exception thrown: Error code: " + cex.ErrorCode + ". Message: " + cex.Message.ToString());
                     }
 
-                    if (oInvoice != null)
+                    if (oDocument != null)
                     {
-                        Document_Lines oInvoice_Line = oInvoice.Lines;
+                        Document_Lines oDocument_Line = oDocument.Lines;
 
                         Log("Processing order: " + fileName);
 
@@ -1100,40 +1100,40 @@ namespace ZenlaNor
                         {
                             // Header values come from the first data row. Customer code, ID and
                             // Discount are required, and a missing one is recorded as an error.
-                            oInvoice.CardCode = csvList["Customer code"][0];
+                            oDocument.CardCode = csvList["Customer code"][0];
 
                             if (csvList.ContainsKey("Address code"))
-                                oInvoice.ShipToCode = csvList["Address code"][0];
+                                oDocument.ShipToCode = csvList["Address code"][0];
 
                             if (csvList.ContainsKey("Date"))
-                                oInvoice.DocDate = Convert.ToDateTime(csvList["Date"][0]);
+                                oDocument.DocDate = Convert.ToDateTime(csvList["Date"][0]);
 
                             if (csvList.ContainsKey("Rep code"))
-                                oInvoice.SalesPersonCode = Int32.Parse(csvList["Rep code"][0]);
+                                oDocument.SalesPersonCode = Int32.Parse(csvList["Rep code"][0]);
 
                             if (csvList.ContainsKey("Owner code"))
-                                oInvoice.DocumentsOwner = Int32.Parse(csvList["Owner code"][0]);
+                                oDocument.DocumentsOwner = Int32.Parse(csvList["Owner code"][0]);
 
                             if (csvList.ContainsKey("Due date"))
-                                oInvoice.DocDueDate = Convert.ToDateTime(csvList["Due date"][0]);
+                                oDocument.DocDueDate = Convert.ToDateTime(csvList["Due date"][0]);
 
                             if (csvList.ContainsKey("Currency"))
-                                oInvoice.DocCurrency = csvList["Currency"][0];
+                                oDocument.DocCurrency = csvList["Currency"][0];
 
                             if (csvList.ContainsKey("Transport code"))
-                                oInvoice.TransportationCode = Int32.Parse(csvList["Transport code"][0]);
+                                oDocument.TransportationCode = Int32.Parse(csvList["Transport code"][0]);
 
                             if (csvList.ContainsKey("Prices include tax") && csvList["Prices include tax"][0] == "True")
                                 pricesIncludeTax = true;
 
                             if (csvList.ContainsKey("Confirmed"))
-                                oInvoice.Confirmed = (SAPbobsCOM.BoYesNoEnum)Int32.Parse(csvList["Confirmed"][0]);
+                                oDocument.Confirmed = (SAPbobsCOM.BoYesNoEnum)Int32.Parse(csvList["Confirmed"][0]);
 
-                            oInvoice.Reference1 = csvList["ID"][0];
-                            oInvoice.DiscountPercent = (double)float.Parse(csvList["Discount"][0]);
+                            oDocument.Reference1 = csvList["ID"][0];
+                            oDocument.DiscountPercent = (double)float.Parse(csvList["Discount"][0]);
 
                             if (csvList.ContainsKey("Comment"))
-                                oInvoice.Comments = csvList["Comment"][0];
+                                oDocument.Comments = csvList["Comment"][0];
 
                             //Fix to make sure a Customer Reference field writes over if its empty
                             if (csvList.ContainsKey("Reference"))
@@ -1141,16 +1141,16 @@ namespace ZenlaNor
                                 // The reference is cut to its first 25 characters.
                                 if (csvList["Reference"][0].Length > 25)
                                 {
-                                    oInvoice.NumAtCard = csvList["Reference"][0].Substring(0, 25);
+                                    oDocument.NumAtCard = csvList["Reference"][0].Substring(0, 25);
                                 }
                                 else
                                 {
-                                    oInvoice.NumAtCard = csvList["Reference"][0];
+                                    oDocument.NumAtCard = csvList["Reference"][0];
                                 }
                             }
                             else if (!csvList.ContainsKey("Reference") && csvList.ContainsKey("ID"))
                             {
-                                oInvoice.NumAtCard = csvList["ID"][0];
+                                oDocument.NumAtCard = csvList["ID"][0];
                             }
 
                             foreach (var udfItem in csvList.Keys)
@@ -1158,7 +1158,7 @@ namespace ZenlaNor
                                 // Any column starting with U_ is written to the SAP user field of
                                 // the same name, so that field must exist on the document.
                                 if (udfItem.StartsWith("U_"))
-                                    oInvoice.UserFields.Fields.Item(udfItem).Value = csvList[udfItem][0];
+                                    oDocument.UserFields.Fields.Item(udfItem).Value = csvList[udfItem][0];
                             }
                         }
                         catch (Exception e)
@@ -1258,11 +1258,11 @@ namespace ZenlaNor
                                 if (shouldAddItem || !removeOutOfStockItems)
                                 {
 
-                                    oInvoice_Line.ItemCode = itemCode;
+                                    oDocument_Line.ItemCode = itemCode;
 
-                                    oInvoice_Line.BackOrder = SAPbobsCOM.BoYesNoEnum.tYES;
+                                    oDocument_Line.BackOrder = SAPbobsCOM.BoYesNoEnum.tYES;
 
-                                    oInvoice_Line.Quantity = (double)itemQuantity;
+                                    oDocument_Line.Quantity = (double)itemQuantity;
 
                                     //Remove the tax from the prices if they include it
                                     if (pricesIncludeTax)
@@ -1281,58 +1281,58 @@ namespace ZenlaNor
                                     // file's line discount applied.
                                     if (float.Parse(csvList["Unit price"][i], culture) > float.Parse(csvList["List price"][i], culture))
                                     {
-                                        oInvoice_Line.UnitPrice = (double)float.Parse(csvList["Unit price"][i], culture);
-                                        oInvoice_Line.Price = (double)float.Parse(csvList["Unit price"][i], culture);
+                                        oDocument_Line.UnitPrice = (double)float.Parse(csvList["Unit price"][i], culture);
+                                        oDocument_Line.Price = (double)float.Parse(csvList["Unit price"][i], culture);
 
                                         if (csvList.ContainsKey("Line discount percentage"))
-                                            oInvoice_Line.DiscountPercent = (double)float.Parse("0.0", culture);
+                                            oDocument_Line.DiscountPercent = (double)float.Parse("0.0", culture);
                                     }
                                     else
                                     {
-                                        oInvoice_Line.UnitPrice = (double)float.Parse(csvList["List price"][i], culture);
-                                        oInvoice_Line.Price = (double)float.Parse(csvList["List price"][i], culture);
+                                        oDocument_Line.UnitPrice = (double)float.Parse(csvList["List price"][i], culture);
+                                        oDocument_Line.Price = (double)float.Parse(csvList["List price"][i], culture);
                                         if (csvList.ContainsKey("Line discount percentage"))
-                                            oInvoice_Line.DiscountPercent = (double)float.Parse(csvList["Line discount percentage"][i], culture);
+                                            oDocument_Line.DiscountPercent = (double)float.Parse(csvList["Line discount percentage"][i], culture);
                                     }
 
                                     if (csvList.ContainsKey("Warehouse code"))
-                                        oInvoice_Line.WarehouseCode = csvList["Warehouse code"][i];
+                                        oDocument_Line.WarehouseCode = csvList["Warehouse code"][i];
 
                                     // These columns are document-wide, so every line takes the
                                     // first row's value. Line currency is taken from each row.
                                     if (csvList.ContainsKey("Address code"))
-                                        oInvoice_Line.ShipToCode = csvList["Address code"][0];
+                                        oDocument_Line.ShipToCode = csvList["Address code"][0];
 
                                     if (csvList.ContainsKey("Costing code 1"))
-                                        oInvoice_Line.CostingCode = csvList["Costing code 1"][0];
+                                        oDocument_Line.CostingCode = csvList["Costing code 1"][0];
 
                                     if (csvList.ContainsKey("Costing code 2"))
-                                        oInvoice_Line.CostingCode2 = csvList["Costing code 2"][0];
+                                        oDocument_Line.CostingCode2 = csvList["Costing code 2"][0];
 
                                     if (csvList.ContainsKey("Costing code 3"))
-                                        oInvoice_Line.CostingCode3 = csvList["Costing code 3"][0];
+                                        oDocument_Line.CostingCode3 = csvList["Costing code 3"][0];
 
                                     if (csvList.ContainsKey("Costing code 4"))
-                                        oInvoice_Line.CostingCode4 = csvList["Costing code 4"][0];
+                                        oDocument_Line.CostingCode4 = csvList["Costing code 4"][0];
 
                                     if (csvList.ContainsKey("Costing code 5"))
-                                        oInvoice_Line.CostingCode5 = csvList["Costing code 5"][0];
+                                        oDocument_Line.CostingCode5 = csvList["Costing code 5"][0];
 
                                     if (csvList.ContainsKey("Line currency"))
-                                        oInvoice_Line.Currency = csvList["Line currency"][i];
+                                        oDocument_Line.Currency = csvList["Line currency"][i];
 
                                     // The base document link is set only when the cell is not
                                     // empty.
                                     if (csvList.ContainsKey("SAP Quote Number") && csvList["SAP Quote Number"][i] != "")
-                                        oInvoice_Line.BaseEntry = (int)Int32.Parse(csvList["SAP Quote Number"][i]);
+                                        oDocument_Line.BaseEntry = (int)Int32.Parse(csvList["SAP Quote Number"][i]);
 
                                     if (csvList.ContainsKey("SAP Quote Line Number") && csvList["SAP Quote Line Number"][i] != "")
-                                        oInvoice_Line.BaseLine = Int32.Parse(csvList["SAP Quote Line Number"][i]);
+                                        oDocument_Line.BaseLine = Int32.Parse(csvList["SAP Quote Line Number"][i]);
 
                                     if (csvList.ContainsKey("SAP Base Type") && csvList["SAP Base Type"][i] != "")
-                                        oInvoice_Line.BaseType = Int32.Parse(csvList["SAP Base Type"][i]);
+                                        oDocument_Line.BaseType = Int32.Parse(csvList["SAP Base Type"][i]);
 
-                                    oInvoice_Line.Add();
+                                    oDocument_Line.Add();
                                 }
                             }
                             catch (Exception e)
@@ -1359,16 +1359,16 @@ namespace ZenlaNor
                                     outstanding = outstanding.Substring(0, 100) + "...";
                                 }
                                 Log($"Attempting to add out of stock lines as a comment:" + outstanding);
-                                oInvoice.Comments = outstanding;
+                                oDocument.Comments = outstanding;
                             }
                         }
 
-                        Log("XML of document to post:\n\n" + oInvoice.GetAsXML());
+                        Log("XML of document to post:\n\n" + oDocument.GetAsXML());
 
                         // Add returns 0 on success. Any other value is an error, and its text
                         // comes from the company's last error. A document with an error
                         // already recorded is not added.
-                        int res = hasError ? -1 : oInvoice.Add();
+                        int res = hasError ? -1 : oDocument.Add();
 
                         Log("Response code: " + res);
 
