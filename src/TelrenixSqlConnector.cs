@@ -209,7 +209,7 @@ namespace ZenlaNor
                 }
                 catch (COMException ce)
                 {
-                    Log("COM Exception thrown: Error code: " + ce.ErrorCode.ToString() + ". Message: " + ce.Message.ToString());
+                    Log("COM Exception thrown: Error code: " + ce.ErrorCode + ". Message: " + ce.Message);
                     Log("Make sure you are running the correct bit version of this app - you may need to use the 64bit version");
                     // The exception is logged and then rethrown, so ExportData and
                     // ImportSAPDocuments stop at the point of connecting.
@@ -217,7 +217,7 @@ namespace ZenlaNor
                 }
                 catch (Exception e)
                 {
-                    Log("Exception thrown: Error message: " + e.Message.ToString());
+                    Log("Exception thrown: Error message: " + e.Message);
                     throw e;
                 }
 
@@ -290,7 +290,6 @@ namespace ZenlaNor
                 //Free up resources
                 image.Dispose();
                 scaleMemoryStream.Dispose();
-                scaleMemoryStream.Close();
 
                 return newImage;
 
@@ -314,8 +313,6 @@ namespace ZenlaNor
             MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
 
             // Convert byte[] to Image
-            ms.Write(imageBytes, 0, imageBytes.Length);
-            ms.Position = 0;
             System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
             return image;
 
@@ -389,7 +386,7 @@ namespace ZenlaNor
             {
                 // A blank query piece, such as trailing whitespace after the last ';', ends the
                 // list. Later pieces are ignored.
-                if (sqlCommands[i].ToString().Trim() == "")
+                if (sqlCommands[i].Trim() == "")
                 {
                     Log("No more SQL commands found to execute.");
                     break;
@@ -400,7 +397,7 @@ namespace ZenlaNor
                     var outputSpec = sqlCommands[i + 1].Split(':');
 
                     Label label = new Label();
-                    label.Text = outputSpec[0].ToString().Trim().Replace(".csv","");
+                    label.Text = outputSpec[0].Trim().Replace(".csv","");
                     label.Size = new Size(frm.mainPanel.Size.Width - label.Size.Height - scrollWidth, label.Size.Height - 6);
                     label.BorderStyle = BorderStyle.FixedSingle;
                     label.SetBounds(0, 0, frm.mainPanel.Size.Width - label.Size.Height - scrollWidth, label.Size.Height);
@@ -424,7 +421,7 @@ namespace ZenlaNor
             for (var i = 0; i < sqlCommands.Length; i = i + 2)
             {
                 //If there is a flood of spaces - exit - or throws a weird error
-                if (sqlCommands[i].ToString().Trim() == "")
+                if (sqlCommands[i].Trim() == "")
                 {
                     Log("No more SQL commands found to execute.");
                     break;
@@ -437,13 +434,13 @@ namespace ZenlaNor
                     // Names containing sale, invoice, quote or credit get a yyyyMMddHHmm suffix,
                     // such as "sales_202401311530.csv", so each run keeps its own file. All other
                     // names are overwritten on every run.
-                    if (outputSpec[0].ToString().Trim().ToLower().Contains("sale") || outputSpec[0].ToString().Trim().ToLower().Contains("invoice") || outputSpec[0].ToString().Trim().ToLower().Contains("quote") || outputSpec[0].ToString().Trim().ToLower().Contains("credit"))
+                    if (outputSpec[0].Trim().ToLower().Contains("sale") || outputSpec[0].Trim().ToLower().Contains("invoice") || outputSpec[0].Trim().ToLower().Contains("quote") || outputSpec[0].Trim().ToLower().Contains("credit"))
                     {
-                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + outputSpec[0].ToString().Trim().Replace(".csv","") + "_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".csv";
+                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + outputSpec[0].Trim().Replace(".csv","") + "_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".csv";
                     }
                     else
                     {
-                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + outputSpec[0].ToString().Trim().Replace(".csv", "") + ".csv";
+                        outputFilePath = ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\" + outputSpec[0].Trim().Replace(".csv", "") + ".csv";
                     }
                     try
                     {
@@ -462,7 +459,7 @@ namespace ZenlaNor
 
                             if (processImages > -1)
                             {
-                                Log($"Processing images");
+                                Log("Processing images");
                                 SqlCommand images_comm = new SqlCommand(sqlCommands[i], myConnection);
                                 images_comm.CommandTimeout = Int32.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("SQLTimeout"));
                                 SqlDataReader images_reader = images_comm.ExecuteReader();
@@ -612,7 +609,6 @@ namespace ZenlaNor
 
                 // write end of record. and start a new one.
                 csvWriter.NextRecord();
-                int recCount = 1;
 
                 // fetch data and write it to file.
                 var fetch = myReader.Read();
@@ -641,7 +637,6 @@ namespace ZenlaNor
                             csvWriter.WriteField("");
                         }
                     }
-                    recCount++;
                     csvWriter.NextRecord();
                     // A failing Read is retried once. A second failure is thrown, so the file is
                     // reported as failed.
@@ -709,7 +704,7 @@ namespace ZenlaNor
             }
 
             using (System.Drawing.Image convertToImg = BytesToImage(resizedImage))
-            using (FileStream imageFile = File.Create(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\\\Images\\" + record[0] + ".jpg"))
+            using (FileStream imageFile = File.Create(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Imports\\Images\\" + record[0] + ".jpg"))
             {
                 convertToImg.Save(imageFile, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
@@ -724,14 +719,8 @@ namespace ZenlaNor
         {
             // Process the list of files found in the directory.
             string[] fileEntries = Directory.GetFiles(ConfigurationManager.AppSettings.Get("DataFolder") + "\\Exports\\SqlImports\\");
-            List<string> imageList = new List<string>();
 
             foreach (string fileName in fileEntries)
-            {
-                imageList.Add(fileName);
-            }
-
-            foreach (string fileName in imageList.ToArray())
             {
                 Log("Processing: " + fileName);
 
@@ -1031,7 +1020,7 @@ namespace ZenlaNor
                     }
                     catch (System.Runtime.InteropServices.COMException cex)
                     {
-                        Log("COM Exception thrown: Error code: " + cex.ErrorCode + ". Message: " + cex.Message.ToString());
+                        Log("COM Exception thrown: Error code: " + cex.ErrorCode + ". Message: " + cex.Message);
                     }
 
                     if (oDocument != null)
@@ -1130,7 +1119,7 @@ namespace ZenlaNor
                                 oDocument.Confirmed = (SAPbobsCOM.BoYesNoEnum)Int32.Parse(csvList["Confirmed"][0]);
 
                             oDocument.Reference1 = csvList["ID"][0];
-                            oDocument.DiscountPercent = (double)float.Parse(csvList["Discount"][0]);
+                            oDocument.DiscountPercent = float.Parse(csvList["Discount"][0]);
 
                             if (csvList.ContainsKey("Comment"))
                                 oDocument.Comments = csvList["Comment"][0];
@@ -1262,7 +1251,7 @@ namespace ZenlaNor
 
                                     oDocument_Line.BackOrder = SAPbobsCOM.BoYesNoEnum.tYES;
 
-                                    oDocument_Line.Quantity = (double)itemQuantity;
+                                    oDocument_Line.Quantity = itemQuantity;
 
                                     //Remove the tax from the prices if they include it
                                     if (pricesIncludeTax)
@@ -1281,18 +1270,18 @@ namespace ZenlaNor
                                     // file's line discount applied.
                                     if (float.Parse(csvList["Unit price"][i], culture) > float.Parse(csvList["List price"][i], culture))
                                     {
-                                        oDocument_Line.UnitPrice = (double)float.Parse(csvList["Unit price"][i], culture);
-                                        oDocument_Line.Price = (double)float.Parse(csvList["Unit price"][i], culture);
+                                        oDocument_Line.UnitPrice = float.Parse(csvList["Unit price"][i], culture);
+                                        oDocument_Line.Price = float.Parse(csvList["Unit price"][i], culture);
 
                                         if (csvList.ContainsKey("Line discount percentage"))
-                                            oDocument_Line.DiscountPercent = (double)float.Parse("0.0", culture);
+                                            oDocument_Line.DiscountPercent = 0;
                                     }
                                     else
                                     {
-                                        oDocument_Line.UnitPrice = (double)float.Parse(csvList["List price"][i], culture);
-                                        oDocument_Line.Price = (double)float.Parse(csvList["List price"][i], culture);
+                                        oDocument_Line.UnitPrice = float.Parse(csvList["List price"][i], culture);
+                                        oDocument_Line.Price = float.Parse(csvList["List price"][i], culture);
                                         if (csvList.ContainsKey("Line discount percentage"))
-                                            oDocument_Line.DiscountPercent = (double)float.Parse(csvList["Line discount percentage"][i], culture);
+                                            oDocument_Line.DiscountPercent = float.Parse(csvList["Line discount percentage"][i], culture);
                                     }
 
                                     if (csvList.ContainsKey("Warehouse code"))
@@ -1324,7 +1313,7 @@ namespace ZenlaNor
                                     // The base document link is set only when the cell is not
                                     // empty.
                                     if (csvList.ContainsKey("SAP Quote Number") && csvList["SAP Quote Number"][i] != "")
-                                        oDocument_Line.BaseEntry = (int)Int32.Parse(csvList["SAP Quote Number"][i]);
+                                        oDocument_Line.BaseEntry = Int32.Parse(csvList["SAP Quote Number"][i]);
 
                                     if (csvList.ContainsKey("SAP Quote Line Number") && csvList["SAP Quote Line Number"][i] != "")
                                         oDocument_Line.BaseLine = Int32.Parse(csvList["SAP Quote Line Number"][i]);
@@ -1358,7 +1347,7 @@ namespace ZenlaNor
                                 {
                                     outstanding = outstanding.Substring(0, 100) + "...";
                                 }
-                                Log($"Attempting to add out of stock lines as a comment:" + outstanding);
+                                Log("Attempting to add out of stock lines as a comment:" + outstanding);
                                 oDocument.Comments = outstanding;
                             }
                         }
